@@ -141,7 +141,7 @@ namespace RemediationServiceLib
             _requestInfo.Status = currReq.Status;
         }
 
-        public Quarantine MetadataToQuarantine(FileMetadata metadata)
+        public RemediationDBLib.Quarantine MetadataToQuarantine(FileMetadata metadata)
         {
             FileSecurityInfo fsecurity = null;
 
@@ -150,7 +150,7 @@ namespace RemediationServiceLib
             var fileInfo = new FileInfo(metadata.QuarantinePath);
             var archiveSize = (ulong)fileInfo.Length;
 
-            var q = new Quarantine
+            var q = new RemediationDBLib.Quarantine
             {
                 RequestId = _requestInfo.RequestId,
                 ArchivePath = metadata.QuarantinePath,

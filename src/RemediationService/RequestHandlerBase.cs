@@ -69,7 +69,7 @@ namespace RemediationServiceLib
             try
             {
                 this._db.AddRequest(
-                    new Request()
+                    new RemediationDBLib.Request()
                     {
                         Id = _requestInfo.RequestId,
                         Type = _requestType,

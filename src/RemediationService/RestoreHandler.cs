@@ -79,7 +79,7 @@ namespace RemediationServiceLib
             {
                 using (var ops = new QuarantineOperations(_filePath, null, QuarantineOperationsFlags.None))
                 {
-                    Quarantine quarantine;
+                    RemediationDBLib.Quarantine quarantine;
                     _db.GetQuarantine(_requestInfo.QuarantineId, out quarantine);
 
                     var keepOriginalFile = _flags.HasFlag(FileRestoreFlags.KeepOriginalQuarantineFile);
@@ -106,7 +106,7 @@ namespace RemediationServiceLib
             }
         }
 
-        private static FileMetadata GetFileMetadataForRestore(Quarantine quarantine)
+        private static FileMetadata GetFileMetadataForRestore(RemediationDBLib.Quarantine quarantine)
         {
             var request = new QuarantineRequest();
             request.GetRequestById(quarantine.RequestId);

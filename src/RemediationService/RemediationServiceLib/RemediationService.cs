@@ -5,12 +5,10 @@ namespace RemediationServiceLib
     using System.Security.Principal;
     using System.ServiceModel;
     using System.ServiceModel.Channels;
-    using Common.Helper;
     using EPNetUtils.Helper;
     using EPNetUtils.Helper.Log;
     using RemediationCommon.Entities;
     using RemediationCommon.Helper;
-    using RemediationCommon.Logger;
     using RemediationCommon.Misc;
     using RemediationDBLib;
     using RemediationServiceContractLib;

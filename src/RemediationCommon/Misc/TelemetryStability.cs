@@ -1,0 +1,12 @@
+namespace RemediationCommon.Misc
+{
+    public enum TelemetryStability
+    {
+        HandledException,
+        UnhandledException,
+        MediumRisk,
+        MediumRisk1,
+        MediumRisk2,
+        BACKEND
+    }
+}

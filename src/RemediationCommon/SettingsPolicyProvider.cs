@@ -1,0 +1,95 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using System.Xml.Serialization;
+using EPNetUtils.Helper.Log;
+
+namespace RemediationCommon
+{
+    // the policy and settings, read from RemediationPolicy.xml in the data folder; defaults where it has none
+    public class SettingsPolicyProvider
+    {
+        static readonly Type _source = typeof(SettingsPolicyProvider);
+        static readonly SettingsPolicyProvider _instance = new SettingsPolicyProvider();
+
+        public const string PolicyFileName = "RemediationPolicy.xml";
+
+        SettingsPolicyProvider()
+        {
+            SettingsPolicies = Load();
+        }
+
+        public static SettingsPolicyProvider Instance
+        {
+            get { return _instance; }
+        }
+
+        public SettingsPolicies SettingsPolicies { get; private set; }
+
+        public event EventHandler PolicyReceived;
+
+        public void StartFetchPolicy()
+        {
+            Task.Run(() =>
+            {
+                SettingsPolicies = Load();
+                EventHandler handler = PolicyReceived;
+                if (handler != null)
+                {
+                    handler(this, EventArgs.Empty);
+                }
+            });
+        }
+
+        static SettingsPolicies Load()
+        {
+            string path = Path.Combine(PathProvider.DataFolder, PolicyFileName);
+            try
+            {
+                if (File.Exists(path))
+                {
+                    using (var stream = File.OpenRead(path))
+                    {
+                        return (SettingsPolicies)new XmlSerializer(typeof(SettingsPolicies)).Deserialize(stream);
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                CallbackLogManager.Instance.Error(_source, "Failed to read the policy file " + path + ", using the defaults", e);
+            }
+            return new SettingsPolicies();
+        }
+    }
+
+    public class SettingsPolicies
+    {
+        public EFRPolicy EFRPolicy = new EFRPolicy();
+        public Settings Settings = new Settings();
+    }
+
+    public class EFRPolicy
+    {
+        public RemediationPolicy RemediationPolicy = new RemediationPolicy();
+    }
+
+    public class RemediationPolicy
+    {
+        public QuarantinePolicy QuarantinePolicy = new QuarantinePolicy();
+    }
+
+    public class QuarantinePolicy
+    {
+        public long MaxQuarantineSizeBytes = 1024L * 1024 * 1024;
+        public string QuarantineFolder = PathProvider.QuarantineFolder;
+        public string FolderToRestoreImportedFiles = Path.Combine(PathProvider.DataFolder, "Imported");
+    }
+
+    public class Settings
+    {
+        public string Password = "WeldeVel-Quarantine";
+        public string DataDirectory = PathProvider.DataFolder;
+        public int DumpCycleTime = 30;
+        public string FolderToRestoreFileStreams = Path.Combine(PathProvider.DataFolder, "FileStreams");
+    }
+}

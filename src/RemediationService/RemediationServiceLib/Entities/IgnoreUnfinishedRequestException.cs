@@ -1,0 +1,11 @@
+using System;
+
+namespace RemediationServiceLib.Entities
+{
+    public class IgnoreUnfinishedRequestException : Exception
+    {
+        public IgnoreUnfinishedRequestException(string message) : base(message)
+        {
+        }
+    }
+}

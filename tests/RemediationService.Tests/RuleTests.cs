@@ -1,0 +1,173 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.ServiceModel;
+using RemediationCommon;
+using RemediationCommon.Helper;
+using RemediationDBLib;
+using RemediationServiceContractLib;
+using RemediationServiceLib.Engine;
+using Xunit;
+using static RemediationService.Tests.ServiceFixture;
+
+namespace RemediationService.Tests
+{
+    // the rules, branches and error paths the jobs rest on
+    [Collection("Service")]
+    public class RuleTests
+    {
+        [Fact]
+        public void SecurityCheck_RefusesACallWithoutTheHeader()
+        {
+            using (var client = new Client(false))
+            {
+                var fault = Assert.Throws<FaultException>(() => client.Service.GetRequestsList(out long[] ids));
+                Assert.Equal("Unexpected header", fault.Message);
+            }
+        }
+
+        [Fact]
+        public void UnknownIds_GiveFileNotFoundOrAFault()
+        {
+            using (var client = new Client())
+            {
+                Assert.Equal(RequestStatus.FileNotFound, client.Run((s, id) => s.RestoreFileFromQuarantine(12345, id, null, FileRestoreFlags.None)).Status);
+                Assert.Equal(RequestStatus.FileNotFound, client.Run((s, id) => s.DeleteQuarantinedFileById(12345, id)).Status);
+                Assert.Equal(RequestStatus.FileNotFound, client.Run((s, id) => s.RemediateFile(id, Path.Combine(Root, "missing"), RemediationType.QUARANTINE, null)).Status);
+                Assert.Throws<FaultException>(() => client.Get(s => { s.GetRequestById(12345, out Request r); return r; }));
+            }
+        }
+
+        [Fact]
+        public void FalsePositives_AreRefused_UnlessIgnoreReputation()
+        {
+            string own = NewFile("own", AppDomain.CurrentDomain.BaseDirectory);
+            using (var client = new Client())
+            {
+                Assert.Equal(RequestStatus.OperationHaltedAbortedByUser, client.Quarantine(own).Status);
+                Assert.True(File.Exists(own));
+                Assert.Equal(RequestStatus.Succeeded, client.Run((s, id) => s.RemediateFile(id, own, RemediationType.DELETE, null, true)).Status);
+                Assert.False(File.Exists(own));
+
+                Process self = Process.GetCurrentProcess();
+                long id2 = Client.NewId();
+                client.Call(s => s.TerminateProcess(self.Id, self.StartTime.ToUniversalTime().Subtract(new DateTime(1970, 1, 1)).Ticks / 10000, id2, null));
+                Assert.Equal(RequestStatus.OperationHaltedAbortedByUser, client.WaitFor(id2).Status);
+            }
+        }
+
+        [Fact]
+        public void TerminateProcess_WithAWrongCreationTimeOrNoProcess_IsProcessNotFound()
+        {
+            var process = StartProcess(out string path);
+            try
+            {
+                using (var client = new Client())
+                {
+                    long id = Client.NewId();
+                    client.Call(s => s.TerminateProcess(process.Id, 1000, id, null));
+                    Assert.Equal(RequestStatus.ProcessNotFound, client.WaitFor(id).Status);
+                    Assert.False(process.HasExited);
+
+                    id = Client.NewId();
+                    client.Call(s => s.TerminateProcessByPath(Path.Combine(Root, "none"), 0, id, null));
+                    Assert.Equal(RequestStatus.ProcessNotFound, client.WaitFor(id).Status);
+                }
+            }
+            finally
+            {
+                process.Kill();
+            }
+        }
+
+        [Fact]
+        public void Restore_OverAFileThatMustBeKept_Fails()
+        {
+            string path = NewFile("original");
+            using (var client = new Client())
+            {
+                long quarantineId = client.Quarantine(path, null, RemediationType.IGNORE).RequestId;
+                File.WriteAllText(path, "changed");
+                Assert.Equal(RequestStatus.Failed, client.Run((s, id) => s.RestoreFileFromQuarantine(quarantineId, id, null, FileRestoreFlags.KeepOriginalQuarantineFile)).Status);
+                Assert.Equal("changed", File.ReadAllText(path));
+                Assert.Equal(RequestStatus.Succeeded, client.Run((s, id) => s.RestoreFileFromQuarantine(quarantineId, id, null, FileRestoreFlags.None)).Status);
+                Assert.Equal("original", File.ReadAllText(path));
+            }
+        }
+
+        [Fact]
+        public void DeleteAll_WithAnArchiveThatCannotGo_IsAPartialFailure()
+        {
+            using (var client = new Client())
+            {
+                client.Run((s, id) => s.DeleteAllQuarantinedFiles(id));
+                long stuck = client.Quarantine(NewFile("a")).RequestId;
+                long other = client.Quarantine(NewFile("b")).RequestId;
+                string archive = client.GetQuarantine(stuck).ArchivePath;
+                File.Delete(archive);
+                NewFile("blocks the delete", archive);
+                try
+                {
+                    Assert.Equal(RequestStatus.PartialFailure, client.Run((s, id) => s.DeleteAllQuarantinedFiles(id)).Status);
+                    Assert.Null(client.GetQuarantine(stuck).DeleteId);
+                    Assert.NotNull(client.GetQuarantine(other).DeleteId);
+                }
+                finally
+                {
+                    Directory.Delete(archive, true);
+                }
+            }
+        }
+
+        [Fact]
+        public void RequestIds_ReadBackTheirClientAndTime_AndNeverRepeat()
+        {
+            var helper = new RequestIdHelper(ClientIdentifier.Agent);
+            long[] ids = Enumerable.Range(0, 20000).Select(i => helper.GenerateId()).ToArray();
+            Assert.Equal(ids.Length, ids.Distinct().Count());
+            Assert.Equal(ClientIdentifier.Agent, RequestIdHelper.GetClientFromRequestId(ids.Last()));
+            Assert.InRange(RequestIdHelper.GetTimeFromRequestId(ids[0]), DateTime.UtcNow.AddSeconds(-5), DateTime.UtcNow.AddSeconds(5));
+        }
+
+        [Fact]
+        public void UnfinishedRequests_AreProcessedAgainAtStart()
+        {
+            string toQuarantine = NewFile("left pending");
+            string toDelete = NewFile("left pending");
+            long quarantineId = Client.NewId(), deleteId = Client.NewId();
+            using (var db = new RemediationDB())
+            {
+                db.AddRequest(new RemediationDBLib.Request { Id = quarantineId, Type = RequestType.QuarantineFile, Status = RequestStatus.Pending, DateTime = DateTime.UtcNow });
+                db.AddRequest(new QuarantineRequest { RequestId = quarantineId, FilePath = toQuarantine });
+                db.AddRequest(new RemediationDBLib.Request { Id = deleteId, Type = RequestType.DELETE, Status = RequestStatus.Pending, DateTime = DateTime.UtcNow });
+                db.AddRequest(new DeletionRequest { RequestId = deleteId, FilePath = toDelete });
+            }
+            using (var client = new Client())
+            {
+                Engine.Instance.ProcessUnfinishedRequests();
+                Assert.Equal(RequestStatus.Succeeded, client.WaitFor(quarantineId).Status);
+                Assert.Equal(RequestStatus.Succeeded, client.WaitFor(deleteId).Status);
+                Assert.False(File.Exists(toQuarantine) || File.Exists(toDelete));
+                Assert.NotNull(client.GetQuarantine(quarantineId).ArchivePath);
+            }
+        }
+
+        [Fact]
+        public void ShutdownAndStart_SetACorruptDatabaseAside()
+        {
+            Engine.Instance.Shutdown();
+            Assert.True(Engine.Instance.IsShutdown());
+            Assert.Contains("Service shutdown", ReadLog());
+            string database = Path.Combine(PathProvider.DataFolder, "Remediation.db");
+            File.WriteAllText(database, "not a database");
+            Engine.Instance.Start();
+
+            Assert.NotEmpty(Directory.GetFiles(PathProvider.CorruptedBackupFolder));
+            using (var client = new Client())
+            {
+                Assert.Equal(RequestStatus.Succeeded, client.Run((s, id) => s.RemediateFile(id, NewFile("x"), RemediationType.DELETE, null)).Status);
+            }
+        }
+    }
+}
