@@ -107,7 +107,7 @@ namespace QuarantineOperationsLib
                 metadata.MD5HashString = BitConverter.ToString(md5.ComputeHash(content)).Replace("-", string.Empty);
             }
             metadata.QuarantinePath = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".zip");
-            metadata.OriginalFileSize = content.Length;
+            metadata.OriginalFileSize = (ulong)content.Length;
             metadata.ClientId = client;
             metadata.MachineName = Environment.MachineName;
             metadata.QuarantineDate = DateTime.UtcNow;

@@ -57,7 +57,6 @@ namespace RemediationDBLib
                     CallbackLogManager.Instance.Error(_source, "Corrupted database moved to " + backup, e);
                 }
             }
-            ConfigureDB();
         }
 
         public static void ConfigureDB()

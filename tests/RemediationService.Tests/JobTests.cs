@@ -273,7 +273,7 @@ namespace RemediationService.Tests
             new IncidentStatisticsTask().Run(null);
             string line = ReadLog().Split('\n').Last(l => l.Contains("Remediation statistics"));
             Assert.Matches("ByType=.*Delete:[1-9]", line);
-            Assert.Matches("ByStatus=.*Succeeded:[1-9]", line);
+            Assert.Matches("ByStatus=.*" + RequestStatus.Succeeded + ":[1-9]", line);
         }
     }
 }

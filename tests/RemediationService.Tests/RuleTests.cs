@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using RemediationCommon;
 using RemediationCommon.Helper;
 using RemediationDBLib;
@@ -18,12 +19,17 @@ namespace RemediationService.Tests
     public class RuleTests
     {
         [Fact]
-        public void SecurityCheck_RefusesACallWithoutTheHeader()
+        public void SecurityCheck_RefusesACallWithoutTheRightHeader()
         {
             using (var client = new Client(false))
             {
-                var fault = Assert.Throws<FaultException>(() => client.Service.GetRequestsList(out long[] ids));
-                Assert.Equal("Unexpected header", fault.Message);
+                Assert.Throws<FaultException>(() => client.Service.GetRequestsList(out long[] ids));
+                using (new OperationContextScope((IContextChannel)client.Service))
+                {
+                    OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader("ClientRequest", "Remediation", "Now"));
+                    var fault = Assert.Throws<FaultException>(() => client.Service.GetRequestsList(out long[] ids));
+                    Assert.Equal("Unexpected header", fault.Message);
+                }
             }
         }
 
@@ -35,7 +41,7 @@ namespace RemediationService.Tests
                 Assert.Equal(RequestStatus.FileNotFound, client.Run((s, id) => s.RestoreFileFromQuarantine(12345, id, null, FileRestoreFlags.None)).Status);
                 Assert.Equal(RequestStatus.FileNotFound, client.Run((s, id) => s.DeleteQuarantinedFileById(12345, id)).Status);
                 Assert.Equal(RequestStatus.FileNotFound, client.Run((s, id) => s.RemediateFile(id, Path.Combine(Root, "missing"), RemediationType.QUARANTINE, null)).Status);
-                Assert.Throws<FaultException>(() => client.Get(s => { s.GetRequestById(12345, out Request r); return r; }));
+                Assert.Throws<FaultException>(() => client.Get(s => { s.GetRequestById(12345, out RemediationServiceContractLib.Request r); return r; }));
             }
         }
 

@@ -12,7 +12,7 @@ namespace RemediationCommon.Entities
         public string OriginalPath { get; set; }
         public string QuarantinePath { get; set; }
         public string MD5HashString { get; set; }
-        public long? OriginalFileSize { get; set; }
+        public ulong? OriginalFileSize { get; set; }
         public FileAttributes? Attributes { get; set; }
         public DateTime? LastModificationTime { get; set; }
         public string Sddl { get; set; }
