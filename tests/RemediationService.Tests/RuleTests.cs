@@ -139,24 +139,57 @@ namespace RemediationService.Tests
         [Fact]
         public void UnfinishedRequests_AreProcessedAgainAtStart()
         {
-            string toQuarantine = NewFile("left pending");
-            string toDelete = NewFile("left pending");
-            long quarantineId = Client.NewId(), deleteId = Client.NewId();
-            using (var db = new RemediationDB())
-            {
-                db.AddRequest(new RemediationDBLib.Request { Id = quarantineId, Type = RequestType.QuarantineFile, Status = RequestStatus.Pending, DateTime = DateTime.UtcNow });
-                db.AddRequest(new QuarantineRequest { RequestId = quarantineId, FilePath = toQuarantine });
-                db.AddRequest(new RemediationDBLib.Request { Id = deleteId, Type = RequestType.DELETE, Status = RequestStatus.Pending, DateTime = DateTime.UtcNow });
-                db.AddRequest(new DeletionRequest { RequestId = deleteId, FilePath = toDelete });
-            }
+            string toQuarantine = NewFile("left pending"), toDelete = NewFile("left pending"), toRestore = NewFile("restored");
+            long quarantineId = Client.NewId(), deleteId = Client.NewId(), restoreId = Client.NewId(), quarantineDeleteId = Client.NewId();
             using (var client = new Client())
             {
+                long restored = client.Quarantine(toRestore).RequestId, deleted = client.Quarantine(NewFile("x")).RequestId;
+                using (var db = new RemediationDB())
+                {
+                    Action<long, RequestType> pending = (id, type) => db.AddRequest(new RemediationDBLib.Request { Id = id, Type = type, Status = RequestStatus.Pending, DateTime = DateTime.UtcNow });
+                    pending(quarantineId, RequestType.QuarantineFile);
+                    db.AddRequest(new QuarantineRequest { RequestId = quarantineId, FilePath = toQuarantine });
+                    pending(deleteId, RequestType.DELETE);
+                    db.AddRequest(new DeletionRequest { RequestId = deleteId, FilePath = toDelete });
+                    pending(restoreId, RequestType.RestoreFile);
+                    db.AddRequest(new RestorationRequest { RequestId = restoreId, QuarantineId = restored });
+                    pending(quarantineDeleteId, RequestType.QUARANTINE_DELETE_FILE);
+                    db.AddRequest(new QuarantinedFileDeletionRequest { RequestId = quarantineDeleteId, QuarantineId = deleted });
+                }
+
                 Engine.Instance.ProcessUnfinishedRequests();
-                Assert.Equal(RequestStatus.Succeeded, client.WaitFor(quarantineId).Status);
-                Assert.Equal(RequestStatus.Succeeded, client.WaitFor(deleteId).Status);
+                foreach (long id in new[] { quarantineId, deleteId, restoreId, quarantineDeleteId })
+                {
+                    Assert.Equal(RequestStatus.Succeeded, client.WaitFor(id).Status);
+                }
                 Assert.False(File.Exists(toQuarantine) || File.Exists(toDelete));
                 Assert.NotNull(client.GetQuarantine(quarantineId).ArchivePath);
+                Assert.Equal("restored", File.ReadAllText(toRestore));
+                Assert.Equal(quarantineDeleteId, client.GetQuarantine(deleted).DeleteId);
             }
+        }
+
+        [Fact]
+        public void Crash_IsWrittenToTheCrashLogAndADump_AndEndsTheProcess()
+        {
+            // a program of its own that starts the engine and throws on a thread; its own pipe folder (TMPDIR)
+            string folder = Path.Combine(Root, "crash");
+            string bin = AppDomain.CurrentDomain.BaseDirectory;
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "crash.cs"), "class Crash { static void Main() { RemediationServiceLib.Engine.Engine.Instance.Start(); "
+                + "new System.Threading.Thread(() => { throw new System.Exception(\"boom\"); }).Start(); System.Threading.Thread.Sleep(60000); } }");
+            Process.Start("mcs", string.Format("-out:\"{0}/crash.exe\" -r:\"{1}/RemediationService.exe\" \"{0}/crash.cs\"", folder, bin)).WaitForExit();
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, "crash.exe") + "\"") { UseShellExecute = false };
+            start.EnvironmentVariables["ProgramData"] = folder;
+            start.EnvironmentVariables["TMPDIR"] = folder;
+            start.EnvironmentVariables["MONO_PATH"] = bin;
+            Process crash = Process.Start(start);
+            Assert.True(crash.WaitForExit(60000));
+            Assert.Equal(1, crash.ExitCode);
+
+            string data = Path.Combine(folder, "WeldeVel", "Endpoint Security", "Remediation");
+            Assert.Contains("boom", File.ReadAllText(Path.Combine(data, "RemediationUnhlandledEx.txt")));
+            Assert.Single(Directory.GetFiles(data, "*.dmp"));
         }
 
         [Fact]
