@@ -64,6 +64,19 @@ namespace RemediationService.Tests
         }
 
         [Fact]
+        public void QuarantineOfARunningExecutable_TerminatesItFirst()
+        {
+            var process = StartProcess(out string path);
+            using (var client = new Client())
+            {
+                long id = client.Quarantine(path).RequestId;
+                Assert.True(process.WaitForExit(10000));
+                Assert.False(File.Exists(path));
+                Assert.Equal(process.Id, client.Get(s => { s.GetProcessTerminationById(id, out TerminatedProcess[] p); return p; }).Single().ProcessId);
+            }
+        }
+
+        [Fact]
         public void TerminateProcess_WithAWrongCreationTimeOrNoProcess_IsProcessNotFound()
         {
             var process = StartProcess(out string path);
