@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using EPNetUtils.Helper;
 using QuarantineOperationsLib;
 using RemediationCommon;
 using RemediationServiceContractLib;
@@ -174,7 +175,7 @@ namespace RemediationService.Tests
             using (var client = new Client())
             {
                 long id = Client.NewId();
-                client.Call(s => s.TerminateProcess(process.Id, process.StartTime.ToUniversalTime().Subtract(new DateTime(1970, 1, 1)).Ticks / 10000, id, "inc-pid"));
+                client.Call(s => s.TerminateProcess(process.Id, process.StartTime.ToUnixTimeInMilliseconds(), id, "inc-pid"));
                 Assert.Equal(RequestStatus.Succeeded, client.WaitFor(id).Status);
                 Assert.True(process.WaitForExit(10000));
                 Assert.Equal(process.Id, client.Get(s => { s.GetProcessTerminationById(id, out TerminatedProcess[] p); return p; }).Single().ProcessId);
@@ -188,7 +189,7 @@ namespace RemediationService.Tests
             using (var client = new Client())
             {
                 long id = Client.NewId();
-                client.Call(s => s.TerminateProcessByPath(path, process.StartTime.ToUniversalTime().Subtract(new DateTime(1970, 1, 1)).Ticks / 10000, id, null));
+                client.Call(s => s.TerminateProcessByPath(path, process.StartTime.ToUnixTimeInMilliseconds(), id, null));
                 Assert.Equal(RequestStatus.Succeeded, client.WaitFor(id).Status);
                 Assert.True(process.WaitForExit(10000));
             }

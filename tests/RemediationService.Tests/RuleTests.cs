@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
+using EPNetUtils.Helper;
 using RemediationCommon;
 using RemediationCommon.Helper;
 using RemediationDBLib;
@@ -58,7 +59,7 @@ namespace RemediationService.Tests
 
                 Process self = Process.GetCurrentProcess();
                 long id2 = Client.NewId();
-                client.Call(s => s.TerminateProcess(self.Id, self.StartTime.ToUniversalTime().Subtract(new DateTime(1970, 1, 1)).Ticks / 10000, id2, null));
+                client.Call(s => s.TerminateProcess(self.Id, self.StartTime.ToUnixTimeInMilliseconds(), id2, null));
                 Assert.Equal(RequestStatus.OperationHaltedAbortedByUser, client.WaitFor(id2).Status);
             }
         }
