@@ -68,7 +68,7 @@ namespace EPNetUtils.Helper
             return Process.GetProcesses().Where(process =>
             {
                 string processPath;
-                return TryGetFullPath(process, out processPath) && string.Equals(processPath, fullPath, StringComparison.OrdinalIgnoreCase);
+                return TryGetFullPath(process, out processPath) && string.Equals(processPath, fullPath, Environment.OSVersion.Platform == PlatformID.Win32NT ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
             }).ToList();
         }
 

@@ -20,13 +20,11 @@ namespace System.ServiceModel
 {
     public enum InstanceContextMode
     {
-        PerSession,
-        Single
+        PerSession
     }
 
     public enum ConcurrencyMode
     {
-        Single,
         Multiple
     }
 

@@ -128,6 +128,10 @@ namespace QuarantineOperationsLib
                 File.SetAttributes(_path, FileAttributes.Normal);
                 File.Delete(_path);
             }
+            catch (Exception e) when (e is FileNotFoundException || e is DirectoryNotFoundException)
+            {
+                CallbackLogManager.Instance.InfoFormat(_source, "{0} is already gone", _path);
+            }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
                 if (IsWindows)

@@ -85,6 +85,7 @@ namespace QuarantineOperationsLib
             string target = Path.Combine(quarantineFolder, Path.GetFileName(archive));
             if (!string.Equals(Path.GetFullPath(archive), Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase))
             {
+                target = Path.Combine(quarantineFolder, Guid.NewGuid().ToString("N") + ".zip");
                 Directory.CreateDirectory(quarantineFolder);
                 File.Copy(archive, target, true);
             }

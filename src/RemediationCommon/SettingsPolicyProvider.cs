@@ -14,6 +14,8 @@ namespace RemediationCommon
 
         public const string PolicyFileName = "RemediationPolicy.xml";
 
+        FileSystemWatcher _watcher;
+
         SettingsPolicyProvider()
         {
             SettingsPolicies = Load();
@@ -28,9 +30,28 @@ namespace RemediationCommon
 
         public event EventHandler PolicyReceived;
 
+        // the policy is fetched now and again whenever the policy file is written
         public void StartFetchPolicy()
         {
             Task.Run(() =>
+            {
+                lock (_instance)
+                {
+                    if (_watcher == null)
+                    {
+                        _watcher = new FileSystemWatcher(PathProvider.DataFolder, PolicyFileName);
+                        _watcher.Created += (sender, e) => Fetch();
+                        _watcher.Changed += (sender, e) => Fetch();
+                        _watcher.EnableRaisingEvents = true;
+                    }
+                }
+                Fetch();
+            });
+        }
+
+        void Fetch()
+        {
+            lock (_instance)
             {
                 SettingsPolicies = Load();
                 EventHandler handler = PolicyReceived;
@@ -38,7 +59,7 @@ namespace RemediationCommon
                 {
                     handler(this, EventArgs.Empty);
                 }
-            });
+            }
         }
 
         static SettingsPolicies Load()

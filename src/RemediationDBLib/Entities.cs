@@ -29,14 +29,14 @@ namespace RemediationDBLib
 
         internal void Fill(IDataRecord r)
         {
-            Id = RemediationDB.L(r, 0) ?? 0;
-            Type = (RequestType)(RemediationDB.L(r, 1) ?? 0);
-            Status = (RequestStatus)(RemediationDB.L(r, 2) ?? 0);
-            DateTime = RemediationDB.D(r, 3) ?? default(DateTime);
+            Id = RemediationDB.ReadLong(r, 0) ?? 0;
+            Type = (RequestType)(RemediationDB.ReadLong(r, 1) ?? 0);
+            Status = (RequestStatus)(RemediationDB.ReadLong(r, 2) ?? 0);
+            DateTime = RemediationDB.ReadDateTime(r, 3) ?? default(DateTime);
             IncidentId = r[4] as string;
-            ClientID = (ClientIdentifier)(RemediationDB.L(r, 5) ?? 0);
-            ReceivedTime = RemediationDB.D(r, 6);
-            CompletedTime = RemediationDB.D(r, 7);
+            ClientID = (ClientIdentifier)(RemediationDB.ReadLong(r, 5) ?? 0);
+            ReceivedTime = RemediationDB.ReadDateTime(r, 6);
+            CompletedTime = RemediationDB.ReadDateTime(r, 7);
             ErrorMessage = r[8] as string;
         }
     }
@@ -62,14 +62,14 @@ namespace RemediationDBLib
                 Fill(r);
                 Id = RequestId = r.GetInt64(9);
                 ArchivePath = r[10] as string;
-                ArchiveSize = (ulong)(RemediationDB.L(r, 11) ?? 0);
+                ArchiveSize = (ulong)(RemediationDB.ReadLong(r, 11) ?? 0);
                 MD5 = r[12] is byte[] md5 ? new Binary(md5) : null;
-                Size = (ulong)(RemediationDB.L(r, 13) ?? 0);
-                Attributes = (FileAttributes)(RemediationDB.L(r, 14) ?? 0);
-                LastModificationTime = RemediationDB.D(r, 15) ?? default(DateTime);
+                Size = (ulong)(RemediationDB.ReadLong(r, 13) ?? 0);
+                Attributes = (FileAttributes)(RemediationDB.ReadLong(r, 14) ?? 0);
+                LastModificationTime = RemediationDB.ReadDateTime(r, 15) ?? default(DateTime);
                 MachineName = r[16] as string;
-                RestoreId = RemediationDB.L(r, 17);
-                DeleteId = RemediationDB.L(r, 18);
+                RestoreId = RemediationDB.ReadLong(r, 17);
+                DeleteId = RemediationDB.ReadLong(r, 18);
             });
         }
 
@@ -101,7 +101,7 @@ namespace RemediationDBLib
                 RequestId = r.GetInt64(0);
                 IncidentId = r[1] as string;
                 FilePath = r[2] as string;
-                IsFileStream = RemediationDB.L(r, 3) == 1;
+                IsFileStream = RemediationDB.ReadLong(r, 3) == 1;
             });
         }
     }
@@ -118,7 +118,7 @@ namespace RemediationDBLib
             {
                 RequestId = r.GetInt64(0);
                 FilePath = r[1] as string;
-                IgnoreReputation = RemediationDB.L(r, 2) == 1;
+                IgnoreReputation = RemediationDB.ReadLong(r, 2) == 1;
             });
         }
     }
@@ -134,7 +134,7 @@ namespace RemediationDBLib
             RemediationDB.Load(id, "SELECT * FROM RestorationRequest WHERE RequestId=@p0", r =>
             {
                 RequestId = r.GetInt64(0);
-                QuarantineId = RemediationDB.L(r, 1) ?? 0;
+                QuarantineId = RemediationDB.ReadLong(r, 1) ?? 0;
                 CustomRestorePath = r[2] as string;
             });
         }
@@ -150,7 +150,7 @@ namespace RemediationDBLib
             RemediationDB.Load(id, "SELECT * FROM QuarantinedFileDeletionRequest WHERE RequestId=@p0", r =>
             {
                 RequestId = r.GetInt64(0);
-                QuarantineId = RemediationDB.L(r, 1) ?? 0;
+                QuarantineId = RemediationDB.ReadLong(r, 1) ?? 0;
             });
         }
     }
@@ -170,10 +170,10 @@ namespace RemediationDBLib
                     ProcTerminationRequests.Add(new ProcessTerminationRequest
                     {
                         RequestId = r.GetInt64(0),
-                        Pid = (int)(RemediationDB.L(r, 1) ?? 0),
+                        Pid = (int)(RemediationDB.ReadLong(r, 1) ?? 0),
                         Path = r[2] as string,
-                        CreationTime = RemediationDB.L(r, 3) ?? 0,
-                        IgnoreReputation = RemediationDB.L(r, 4) == 1
+                        CreationTime = RemediationDB.ReadLong(r, 3) ?? 0,
+                        IgnoreReputation = RemediationDB.ReadLong(r, 4) == 1
                     });
                 }
             });

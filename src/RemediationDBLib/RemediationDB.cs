@@ -92,12 +92,12 @@ namespace RemediationDBLib
 
         public void AddRequest(Request r)
         {
-            Put("Request", r.Id, (int)r.Type, (int)r.Status, D(r.DateTime), r.IncidentId, (int)r.ClientID, D(r.ReceivedTime), D(r.CompletedTime), r.ErrorMessage);
+            Put("Request", r.Id, (int)r.Type, (int)r.Status, ToDbValue(r.DateTime), r.IncidentId, (int)r.ClientID, ToDbValue(r.ReceivedTime), ToDbValue(r.CompletedTime), r.ErrorMessage);
         }
 
         public void AddRequest(Quarantine q)
         {
-            Put("Quarantine", q.RequestId, q.ArchivePath, (long)q.ArchiveSize, q.MD5 == null ? null : q.MD5.ToArray(), (long)q.Size, (int)q.Attributes, D(q.LastModificationTime), q.MachineName, q.RestoreId, q.DeleteId);
+            Put("Quarantine", q.RequestId, q.ArchivePath, (long)q.ArchiveSize, q.MD5 == null ? null : q.MD5.ToArray(), (long)q.Size, (int)q.Attributes, ToDbValue(q.LastModificationTime), q.MachineName, q.RestoreId, q.DeleteId);
         }
 
         public void AddRequest(QuarantineRequest q)
@@ -146,7 +146,7 @@ namespace RemediationDBLib
         public void UpdateRequestStatusAndSubmit(RequestInfo info)
         {
             Update(_connection, "UPDATE Request SET Status=@p1, ReceivedTime=@p2, CompletedTime=@p3, ErrorMessage=@p4 WHERE Id=@p0",
-                info.RequestId, (int)info.Status, D(info.ReceivedTime), D(info.CompletedTime), info.ErrorMessage);
+                info.RequestId, (int)info.Status, ToDbValue(info.ReceivedTime), ToDbValue(info.CompletedTime), info.ErrorMessage);
         }
 
         public static long GetQuarantineSize()
@@ -174,7 +174,7 @@ namespace RemediationDBLib
             var ids = new List<long>();
             long sum = 0;
             var rows = Query("SELECT q.RequestId, q.ArchiveSize FROM Quarantine q LEFT JOIN Request r ON r.Id=q.RequestId WHERE q.DeleteId IS NULL ORDER BY (r.DateTime" + UtcTicks + "), q.RequestId",
-                r => new KeyValuePair<long, long>(r.GetInt64(0), L(r, 1) ?? 0));
+                r => new KeyValuePair<long, long>(r.GetInt64(0), ReadLong(r, 1) ?? 0));
             foreach (var row in rows)
             {
                 if (sum >= quota)
@@ -318,7 +318,7 @@ namespace RemediationDBLib
 
         static long Scalar(string sql)
         {
-            return Query(sql, r => L(r, 0) ?? 0)[0];
+            return Query(sql, r => ReadLong(r, 0) ?? 0)[0];
         }
 
         static long[] Ids(string sql, params object[] args)
@@ -326,18 +326,18 @@ namespace RemediationDBLib
             return Query(sql, r => r.GetInt64(0), args).ToArray();
         }
 
-        internal static long? L(IDataRecord r, int i)
+        internal static long? ReadLong(IDataRecord r, int i)
         {
             return r.IsDBNull(i) ? (long?)null : Convert.ToInt64(r[i]);
         }
 
-        internal static DateTime? D(IDataRecord r, int i)
+        internal static DateTime? ReadDateTime(IDataRecord r, int i)
         {
-            long? v = L(r, i);
+            long? v = ReadLong(r, i);
             return v.HasValue ? DateTime.FromBinary(v.Value) : (DateTime?)null;
         }
 
-        static object D(DateTime? d)
+        static object ToDbValue(DateTime? d)
         {
             return d.HasValue ? (object)d.Value.ToBinary() : null;
         }

@@ -232,22 +232,13 @@ namespace RemediationService.Tests
                 client.Run((s, id) => s.DeleteAllQuarantinedFiles(id));
                 long[] ids = Enumerable.Range(0, 3).Select(i => client.Quarantine(NewFile(new string('x', 1000))).RequestId).ToArray();
                 long size = ids.Sum(id => (long)client.GetQuarantine(id).ArchiveSize);
-                string policy = Path.Combine(PathProvider.DataFolder, SettingsPolicyProvider.PolicyFileName);
-                try
+                // 80% of the cap holds two archives: the oldest goes
+                WithMaxQuarantineSize(size * 9 / 10, () =>
                 {
-                    // 80% of the cap holds two archives: the oldest goes
-                    File.WriteAllText(policy, "<SettingsPolicies><EFRPolicy><RemediationPolicy><QuarantinePolicy><MaxQuarantineSizeBytes>"
-                        + (size * 9 / 10) + "</MaxQuarantineSizeBytes></QuarantinePolicy></RemediationPolicy></EFRPolicy></SettingsPolicies>");
-                    SettingsPolicyProvider.Instance.StartFetchPolicy();
                     WaitUntil(() => client.GetQuarantine(ids[0]).DeleteId != null, "the oldest archive is deleted");
                     Assert.Null(client.GetQuarantine(ids[1]).DeleteId);
                     Assert.Null(client.GetQuarantine(ids[2]).DeleteId);
-                }
-                finally
-                {
-                    File.Delete(policy);
-                    SettingsPolicyProvider.Instance.StartFetchPolicy();
-                }
+                });
             }
         }
 

@@ -78,7 +78,7 @@ namespace RemediationService.Tests
         }
 
         [Fact]
-        public void TerminateProcess_WithAWrongCreationTimeOrNoProcess_IsProcessNotFound()
+        public void TerminateProcess_WithAWrongCreationTimeOrAPathOfAnotherCase_IsProcessNotFound()
         {
             var process = StartProcess(out string path);
             try
@@ -88,11 +88,11 @@ namespace RemediationService.Tests
                     long id = Client.NewId();
                     client.Call(s => s.TerminateProcess(process.Id, 1000, id, null));
                     Assert.Equal(RequestStatus.ProcessNotFound, client.WaitFor(id).Status);
-                    Assert.False(process.HasExited);
 
                     id = Client.NewId();
-                    client.Call(s => s.TerminateProcessByPath(Path.Combine(Root, "none"), 0, id, null));
+                    client.Call(s => s.TerminateProcessByPath(path.ToUpperInvariant(), process.StartTime.ToUnixTimeInMilliseconds(), id, null));
                     Assert.Equal(RequestStatus.ProcessNotFound, client.WaitFor(id).Status);
+                    Assert.False(process.HasExited);
                 }
             }
             finally
@@ -113,6 +113,24 @@ namespace RemediationService.Tests
                 Assert.Equal("changed", File.ReadAllText(path));
                 Assert.Equal(RequestStatus.Succeeded, client.Run((s, id) => s.RestoreFileFromQuarantine(quarantineId, id, null, FileRestoreFlags.None)).Status);
                 Assert.Equal("original", File.ReadAllText(path));
+            }
+        }
+
+        [Fact]
+        public void AnArchiveImportedTwice_GetsTwoArchives_ThatSizeEnforcementStillDeletes()
+        {
+            using (var client = new Client())
+            {
+                client.Run((s, id) => s.DeleteAllQuarantinedFiles(id));
+                long quarantineId = client.Quarantine(NewFile("twice")).RequestId;
+                string archive = Path.Combine(Root, "twice.zip");
+                File.Copy(client.GetQuarantine(quarantineId).ArchivePath, archive, true);
+                client.Run((s, id) => s.DeleteQuarantinedFileById(quarantineId, id));
+                long first = Client.NewId(), second = Client.NewId();
+                client.Call(s => s.QuarantineImport(first, archive, false));
+                client.Call(s => s.QuarantineImport(second, archive, false));
+                Assert.NotEqual(client.GetQuarantine(first).ArchivePath, client.GetQuarantine(second).ArchivePath);
+                WithMaxQuarantineSize(100, () => WaitUntil(() => client.GetQuarantine(first).DeleteId != null && client.GetQuarantine(second).DeleteId != null, "both archives are deleted"));
             }
         }
 
@@ -154,7 +172,7 @@ namespace RemediationService.Tests
         public void UnfinishedRequests_AreProcessedAgainAtStart()
         {
             string toQuarantine = NewFile("left pending"), toDelete = NewFile("left pending"), toRestore = NewFile("restored");
-            long quarantineId = Client.NewId(), deleteId = Client.NewId(), restoreId = Client.NewId(), quarantineDeleteId = Client.NewId();
+            long quarantineId = Client.NewId(), deleteId = Client.NewId(), restoreId = Client.NewId(), quarantineDeleteId = Client.NewId(), rebootId = Client.NewId();
             using (var client = new Client())
             {
                 long restored = client.Quarantine(toRestore).RequestId, deleted = client.Quarantine(NewFile("x")).RequestId;
@@ -169,10 +187,13 @@ namespace RemediationService.Tests
                     db.AddRequest(new RestorationRequest { RequestId = restoreId, QuarantineId = restored });
                     pending(quarantineDeleteId, RequestType.QUARANTINE_DELETE_FILE);
                     db.AddRequest(new QuarantinedFileDeletionRequest { RequestId = quarantineDeleteId, QuarantineId = deleted });
+                    // a quarantine left to the reboot, which removed the file
+                    db.AddRequest(new RemediationDBLib.Request { Id = rebootId, Type = RequestType.QuarantineFile, Status = RequestStatus.PendingReboot, DateTime = DateTime.UtcNow });
+                    db.AddRequest(new QuarantineRequest { RequestId = rebootId, FilePath = Path.Combine(Root, "gone at reboot") });
                 }
 
                 Engine.Instance.ProcessUnfinishedRequests();
-                foreach (long id in new[] { quarantineId, deleteId, restoreId, quarantineDeleteId })
+                foreach (long id in new[] { quarantineId, deleteId, restoreId, quarantineDeleteId, rebootId })
                 {
                     Assert.Equal(RequestStatus.Succeeded, client.WaitFor(id).Status);
                 }

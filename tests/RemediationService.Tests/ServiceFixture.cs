@@ -71,6 +71,25 @@ namespace RemediationService.Tests
             WaitUntil(() => process.StartTime != default(DateTime), "process started");
             return process;
         }
+
+        // a policy with this maximum is written while the service runs; the defaults come back after
+        public static void WithMaxQuarantineSize(long max, Action check)
+        {
+            string policy = Path.Combine(PathProvider.DataFolder, SettingsPolicyProvider.PolicyFileName);
+            File.WriteAllText(policy, "<SettingsPolicies><EFRPolicy><RemediationPolicy><QuarantinePolicy><MaxQuarantineSizeBytes>"
+                + max + "</MaxQuarantineSizeBytes></QuarantinePolicy></RemediationPolicy></EFRPolicy></SettingsPolicies>");
+            try
+            {
+                check();
+            }
+            finally
+            {
+                File.WriteAllText(policy, "<SettingsPolicies />");
+                WaitUntil(() => SettingsPolicyProvider.Instance.SettingsPolicies.EFRPolicy.RemediationPolicy.QuarantinePolicy.MaxQuarantineSizeBytes
+                    == new QuarantinePolicy().MaxQuarantineSizeBytes, "the default policy is back");
+                File.Delete(policy);
+            }
+        }
     }
 
     [CollectionDefinition("Service")]
