@@ -65,10 +65,12 @@ namespace EPNetUtils.Helper
         public static IEnumerable<Process> GetProcessByPath(string path)
         {
             string fullPath = Path.GetFullPath(path);
+            // only Windows paths ignore case
+            StringComparison comparison = Environment.OSVersion.Platform == PlatformID.Win32NT ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
             return Process.GetProcesses().Where(process =>
             {
                 string processPath;
-                return TryGetFullPath(process, out processPath) && string.Equals(processPath, fullPath, Environment.OSVersion.Platform == PlatformID.Win32NT ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
+                return TryGetFullPath(process, out processPath) && string.Equals(processPath, fullPath, comparison);
             }).ToList();
         }
 
