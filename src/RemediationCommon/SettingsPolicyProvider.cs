@@ -69,7 +69,7 @@ namespace RemediationCommon
             {
                 if (File.Exists(path))
                 {
-                    using (var stream = File.OpenRead(path))
+                    using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                     {
                         return (SettingsPolicies)new XmlSerializer(typeof(SettingsPolicies)).Deserialize(stream);
                     }
