@@ -116,7 +116,7 @@ namespace QuarantineOperationsLib
             return metadata;
         }
 
-        // a file that can't go now goes at the next reboot
+        // a file that can't go now goes at the next reboot, where Windows takes it; elsewhere the failure stands
         public void DeleteFile()
         {
             if (_content != null)
@@ -134,11 +134,11 @@ namespace QuarantineOperationsLib
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
-                if (IsWindows)
+                if (IsWindows && MoveFileEx(_path, null, MOVEFILE_DELAY_UNTIL_REBOOT))
                 {
-                    MoveFileEx(_path, null, MOVEFILE_DELAY_UNTIL_REBOOT);
+                    throw new RebootRequiredException(string.Format("{0} is deleted at the next reboot", _path), e);
                 }
-                throw new RebootRequiredException(string.Format("{0} is deleted at the next reboot", _path), e);
+                throw;
             }
         }
 

@@ -18,7 +18,7 @@ namespace RemediationCommon
 
         SettingsPolicyProvider()
         {
-            SettingsPolicies = Load();
+            SettingsPolicies = Load() ?? new SettingsPolicies();
         }
 
         public static SettingsPolicyProvider Instance
@@ -30,7 +30,7 @@ namespace RemediationCommon
 
         public event EventHandler PolicyReceived;
 
-        // the policy is fetched now and again whenever the policy file is written
+        // the policy is fetched now and again whenever the policy file is written; a file that can't be read leaves the policy in effect
         public void StartFetchPolicy()
         {
             Task.Run(() =>
@@ -53,7 +53,12 @@ namespace RemediationCommon
         {
             lock (_instance)
             {
-                SettingsPolicies = Load();
+                SettingsPolicies policies = Load();
+                if (policies == null)
+                {
+                    return;
+                }
+                SettingsPolicies = policies;
                 EventHandler handler = PolicyReceived;
                 if (handler != null)
                 {
@@ -77,7 +82,8 @@ namespace RemediationCommon
             }
             catch (Exception e)
             {
-                CallbackLogManager.Instance.Error(_source, "Failed to read the policy file " + path + ", using the defaults", e);
+                CallbackLogManager.Instance.Error(_source, "Failed to read the policy file " + path, e);
+                return null;
             }
             return new SettingsPolicies();
         }

@@ -128,6 +128,7 @@ namespace RemediationDBLib
         public long RequestId { get; set; }
         public long QuarantineId { get; set; }
         public string CustomRestorePath { get; set; }
+        public FileRestoreFlags Flags { get; set; }
 
         public void GetRequestById(long id)
         {
@@ -136,6 +137,7 @@ namespace RemediationDBLib
                 RequestId = r.GetInt64(0);
                 QuarantineId = RemediationDB.ReadLong(r, 1) ?? 0;
                 CustomRestorePath = r[2] as string;
+                Flags = (FileRestoreFlags)(RemediationDB.ReadLong(r, 3) ?? 0);
             });
         }
     }

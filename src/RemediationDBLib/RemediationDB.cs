@@ -67,7 +67,7 @@ namespace RemediationDBLib
                 "Quarantine(RequestId INTEGER PRIMARY KEY, ArchivePath TEXT, ArchiveSize INTEGER, MD5 BLOB, Size INTEGER, Attributes INTEGER, LastModificationTime INTEGER, MachineName TEXT, RestoreId INTEGER, DeleteId INTEGER)",
                 "QuarantineRequest(RequestId INTEGER PRIMARY KEY, IncidentId TEXT, FilePath TEXT, IsFileStream INTEGER)",
                 "DeletionRequest(RequestId INTEGER PRIMARY KEY, FilePath TEXT, IgnoreReputation INTEGER)",
-                "RestorationRequest(RequestId INTEGER PRIMARY KEY, QuarantineId INTEGER, CustomRestorePath TEXT)",
+                "RestorationRequest(RequestId INTEGER PRIMARY KEY, QuarantineId INTEGER, CustomRestorePath TEXT, Flags INTEGER)",
                 "QuarantinedFileDeletionRequest(RequestId INTEGER PRIMARY KEY, QuarantineId INTEGER)",
                 "ProcessTerminationRequest(RequestId INTEGER, Pid INTEGER, Path TEXT, CreationTime INTEGER, IgnoreReputation INTEGER, PRIMARY KEY(RequestId, Pid))"
             };
@@ -112,7 +112,7 @@ namespace RemediationDBLib
 
         public void AddRequest(RestorationRequest r)
         {
-            Put("RestorationRequest", r.RequestId, r.QuarantineId, r.CustomRestorePath);
+            Put("RestorationRequest", r.RequestId, r.QuarantineId, r.CustomRestorePath, (int)r.Flags);
         }
 
         public void AddRequest(QuarantinedFileDeletionRequest q)

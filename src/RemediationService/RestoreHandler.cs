@@ -32,6 +32,7 @@ namespace RemediationServiceLib
             restoreReq.GetRequestById(unfinishedRequestId);
             _requestInfo.QuarantineId = restoreReq.QuarantineId;
             _customRestorePath = restoreReq.CustomRestorePath;
+            _flags = restoreReq.Flags;
 
             _filePath = GetRestorePath(_customRestorePath, _requestInfo.QuarantineId);
         }
@@ -65,7 +66,8 @@ namespace RemediationServiceLib
             {
                 RequestId = _requestInfo.RequestId,
                 QuarantineId = _requestInfo.QuarantineId,
-                CustomRestorePath = _customRestorePath
+                CustomRestorePath = _customRestorePath,
+                Flags = _flags
             };
 
             _db.AddRequest(request);

@@ -1,7 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using EPNetUtils.Helper;
 using QuarantineOperationsLib;
 using RemediationCommon;
@@ -50,10 +52,20 @@ namespace RemediationService.Tests
         [Fact]
         public void DeleteFile_RemovesIt()
         {
-            string path = NewFile("delete me");
-            using (var client = new Client())
+            string path = NewFile("delete me"), immutable = NewFile("can't go");
+            Process.Start("chattr", "+i " + immutable).WaitForExit();
+            try
             {
-                Assert.Equal(RequestStatus.Succeeded, client.Run((s, id) => s.RemediateFile(id, path, RemediationType.DELETE, "inc")).Status);
+                using (var client = new Client())
+                {
+                    Assert.Equal(RequestStatus.Succeeded, client.Run((s, id) => s.RemediateFile(id, path, RemediationType.DELETE, "inc")).Status);
+                    // no reboot takes it here: the failure stands
+                    Assert.Equal(RequestStatus.Failed, client.Run((s, id) => s.RemediateFile(id, immutable, RemediationType.DELETE, "inc")).Status);
+                }
+            }
+            finally
+            {
+                Process.Start("chattr", "-i " + immutable).WaitForExit();
             }
             Assert.False(File.Exists(path));
         }
@@ -238,6 +250,15 @@ namespace RemediationService.Tests
                     WaitUntil(() => client.GetQuarantine(ids[0]).DeleteId != null, "the oldest archive is deleted");
                     Assert.Null(client.GetQuarantine(ids[1]).DeleteId);
                     Assert.Null(client.GetQuarantine(ids[2]).DeleteId);
+                    // a policy file caught half written leaves the policy in effect
+                    int failed = Regex.Matches(ReadLog(), "Failed to read the policy file").Count;
+                    File.WriteAllText(Path.Combine(PathProvider.DataFolder, SettingsPolicyProvider.PolicyFileName), "<SettingsPolicies><EFRPolicy>");
+                    WaitUntil(() => Regex.Matches(ReadLog(), "Failed to read the policy file").Count > failed, "the half-written file is read");
+                    // the provider reads and applies a file under its own lock
+                    lock (SettingsPolicyProvider.Instance)
+                    {
+                        Assert.Equal(size * 9 / 10, SettingsPolicyProvider.Instance.SettingsPolicies.EFRPolicy.RemediationPolicy.QuarantinePolicy.MaxQuarantineSizeBytes);
+                    }
                 });
             }
         }

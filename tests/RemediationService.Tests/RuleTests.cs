@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
+using System.Text.RegularExpressions;
 using EPNetUtils.Helper;
 using RemediationCommon;
 using RemediationCommon.Helper;
@@ -25,6 +26,12 @@ namespace RemediationService.Tests
             using (var client = new Client(false))
             {
                 Assert.Throws<FaultException>(() => client.Service.GetRequestsList(out long[] ids));
+                // a one-way call is refused too: file content sent without the header is not quarantined
+                int refused = Regex.Matches(ReadLog(), "ProcessAsyncRequest failed").Count;
+                long id = Client.NewId();
+                client.Service.RemediateFileStream(id, "refused.bin", new byte[] { 1 }, null);
+                WaitUntil(() => Regex.Matches(ReadLog(), "ProcessAsyncRequest failed").Count > refused, "the file content is refused");
+                Assert.Throws<FaultException>(() => client.Get(s => { s.GetRequestById(id, out RemediationServiceContractLib.Request r); return r; }));
                 using (new OperationContextScope((IContextChannel)client.Service))
                 {
                     OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader("ClientRequest", "Remediation", "Now"));
@@ -184,7 +191,7 @@ namespace RemediationService.Tests
                     pending(deleteId, RequestType.DELETE);
                     db.AddRequest(new DeletionRequest { RequestId = deleteId, FilePath = toDelete });
                     pending(restoreId, RequestType.RestoreFile);
-                    db.AddRequest(new RestorationRequest { RequestId = restoreId, QuarantineId = restored });
+                    db.AddRequest(new RestorationRequest { RequestId = restoreId, QuarantineId = restored, Flags = FileRestoreFlags.DeleteQuarantinedFile });
                     pending(quarantineDeleteId, RequestType.QUARANTINE_DELETE_FILE);
                     db.AddRequest(new QuarantinedFileDeletionRequest { RequestId = quarantineDeleteId, QuarantineId = deleted });
                     // a quarantine left to the reboot, which removed the file
@@ -201,6 +208,7 @@ namespace RemediationService.Tests
                 Assert.NotNull(client.GetQuarantine(quarantineId).ArchivePath);
                 Assert.Equal("restored", File.ReadAllText(toRestore));
                 Assert.Equal(quarantineDeleteId, client.GetQuarantine(deleted).DeleteId);
+                Assert.Equal(restoreId, client.GetQuarantine(restored).DeleteId);
             }
         }
 

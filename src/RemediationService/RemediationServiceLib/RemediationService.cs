@@ -66,11 +66,14 @@ namespace RemediationServiceLib
 
 		public void RemediateFileStream(long requestId, string fileName, byte[] fileContent, string incident_id)
 		{
+			ProcessAsyncRequest(() =>
+			{
 				using (QuarantineHandler quarantineFileHandler = new QuarantineHandler(fileName, fileContent,
 															   incident_id, requestId, true))
 				{
 					quarantineFileHandler.ProcessIncomingRequest();
 				}
+			});
 		}
 
         public void RestoreFileFromQuarantine(long quarantineId, long requestId, string pathToRestore, FileRestoreFlags flags) 
