@@ -203,7 +203,7 @@ namespace RemediationDBLib
             return Ids("SELECT Id FROM Request WHERE (DateTime" + UtcTicks + ") >= @p0 ORDER BY Id", (from.Kind == DateTimeKind.Local ? from.ToUniversalTime() : from).Ticks);
         }
 
-        public static long[] GetQuarantieList()
+        public static long[] GetQuarantineList()
         {
             return Ids("SELECT RequestId FROM Quarantine ORDER BY RequestId");
         }
@@ -213,12 +213,12 @@ namespace RemediationDBLib
             return Ids("SELECT q.RequestId FROM Quarantine q JOIN QuarantineRequest qr ON qr.RequestId=q.RequestId WHERE qr.IncidentId IS @p0 ORDER BY q.RequestId", incidentId);
         }
 
-        public static long[] GetQuarantieListByPath(string path)
+        public static long[] GetQuarantineListByPath(string path)
         {
             return Ids("SELECT q.RequestId FROM Quarantine q JOIN QuarantineRequest qr ON qr.RequestId=q.RequestId WHERE qr.FilePath=@p0 ORDER BY q.RequestId", path);
         }
 
-        public static long[] GetQuarantieListByMD5(byte[] md5)
+        public static long[] GetQuarantineListByMD5(byte[] md5)
         {
             return Ids("SELECT RequestId FROM Quarantine WHERE MD5=@p0 ORDER BY RequestId", md5);
         }

@@ -157,7 +157,7 @@ namespace RemediationServiceLib
 		{
 			SyncDelegate<long[]> syncDelegate = () =>
 			{
-				return RemediationDB.GetQuarantieList();
+				return RemediationDB.GetQuarantineList();
 			};
 			
 			ids = ProcessSyncRequest(syncDelegate);
@@ -187,7 +187,7 @@ namespace RemediationServiceLib
 		{
 			SyncDelegate<long[]> syncDelegate = () =>
 			{
-				return RemediationDB.GetQuarantieListByPath(path);
+				return RemediationDB.GetQuarantineListByPath(path);
 			};
 
 			ids = ProcessSyncRequest(syncDelegate);
@@ -197,7 +197,7 @@ namespace RemediationServiceLib
 		{
 			SyncDelegate<long[]> syncDelegate = () =>
 			{
-				return RemediationDB.GetQuarantieListByMD5(StringHelper.HexStringToByteArray(md5));
+				return RemediationDB.GetQuarantineListByMD5(StringHelper.HexStringToByteArray(md5));
 			};
 
 			ids = ProcessSyncRequest(syncDelegate);
@@ -286,9 +286,9 @@ namespace RemediationServiceLib
                     RemediationDBLib.Request termRequest;
                     db.GetRequest(id, out termRequest);
                     List<TerminatedProcess> terminatedProcesses = new List<TerminatedProcess>();
-                    RemediationDBLib.ProcessTerminationRequests terminationReqeusts = new RemediationDBLib.ProcessTerminationRequests();
-                    terminationReqeusts.GetRequestById(id);
-                    foreach (RemediationDBLib.ProcessTerminationRequests.ProcessTerminationRequest processTerminationRequest in terminationReqeusts.ProcTerminationRequests)
+                    RemediationDBLib.ProcessTerminationRequests terminationRequests = new RemediationDBLib.ProcessTerminationRequests();
+                    terminationRequests.GetRequestById(id);
+                    foreach (RemediationDBLib.ProcessTerminationRequests.ProcessTerminationRequest processTerminationRequest in terminationRequests.ProcTerminationRequests)
                     {
                         terminatedProcesses.Add(new TerminatedProcess()
                         {
@@ -325,8 +325,8 @@ namespace RemediationServiceLib
             }
 
             WindowsIdentity identity = ServiceSecurityContext.Current.WindowsIdentity;
-            WindowsPrincipal principle = new WindowsPrincipal(identity);
-            if (!principle.IsInRole(WindowsBuiltInRole.Administrator))
+            WindowsPrincipal principal = new WindowsPrincipal(identity);
+            if (!principal.IsInRole(WindowsBuiltInRole.Administrator))
             {
                 throw new Exception("Client must be in administrator group");
             }

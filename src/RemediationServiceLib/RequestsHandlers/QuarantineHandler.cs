@@ -27,7 +27,7 @@ namespace RemediationServiceLib
         private readonly bool _ignoreReputation;
         private bool _isFileStream;
         private long _unfinishedRequestId;
-        private bool isDeleteAtferReboot = false;
+        private bool _isDeleteAfterReboot = false;
 
         public QuarantineHandler(long unfinishedRequestId) : base(unfinishedRequestId, RequestType.QuarantineFile)
         {
@@ -84,7 +84,7 @@ namespace RemediationServiceLib
                 var flags = _fileContent != null ? QuarantineOperationsFlags.None : QuarantineOperationsFlags.FollowSymlinks;
                 using (var operations = new QuarantineOperations(_filePath, _fileContent, flags))
                 {
-                    if (!isDeleteAtferReboot)
+                    if (!_isDeleteAfterReboot)
                     {
                         FileMetadata metadata = null;
                         var clientType = RequestIdHelper.GetClientFromRequestId(_requestInfo.RequestId);
@@ -132,7 +132,7 @@ namespace RemediationServiceLib
 
             if (currReq.Status == RequestStatus.PendingReboot)
             {
-                isDeleteAtferReboot = true;
+                _isDeleteAfterReboot = true;
                 using (new WowHelper(_filePath))
                 {
                     currReq.Status = (File.Exists(_filePath)) ? RequestStatus.Failed : RequestStatus.Succeeded;
