@@ -154,7 +154,7 @@ namespace RemediationServiceLib
                     }
                     if (deletedFilesCount != 0)
                     {
-                        double failedPercentage = ((double)deletedFilesCount / (double)missingInDBFiles.Count()) * 100;
+                        double failedPercentage = ((double)deletedFilesCount / missingInDBFiles.Count()) * 100;
                         CallbackLogManager.Instance.Info(_source, String.Format("Couldn't recover {0} files. these files were deleted", deletedFilesCount));
                         Telemetry.EPTelemetry.Instance.PostTelemetry(TelemetryStability.MediumRisk2, "", "", "Couldn't recover all archived files", String.Format("{0}", failedPercentage), "", "", "", 0, 0, deletedFilesCount, missingInDBFiles.Count());
                     }

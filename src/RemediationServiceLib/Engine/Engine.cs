@@ -233,7 +233,7 @@ namespace RemediationServiceLib.Engine
             try
             {
                 // Gather crash information
-                crashContent = UnhandledExceptionHelper.GetCrashContent((Exception)e.ExceptionObject, e.IsTerminating);
+                crashContent = UnhandledExceptionHelper.GetCrashContent(ex, e.IsTerminating);
 
                 // Commit crash information to log and event log
                 UnhandledExceptionHelper.WriteCrashLog(Path.Combine(PathProvider.DataFolder, "RemediationUnhlandledEx.txt"), crashContent, ex);

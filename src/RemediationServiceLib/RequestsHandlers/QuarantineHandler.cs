@@ -143,9 +143,7 @@ namespace RemediationServiceLib
 
         public RemediationDBLib.Quarantine MetadataToQuarantine(FileMetadata metadata)
         {
-            FileSecurityInfo fsecurity = null;
-
-            fsecurity = FileSecurityConverter.ToFileSecurityInfo(metadata.Sddl);
+            FileSecurityInfo fsecurity = FileSecurityConverter.ToFileSecurityInfo(metadata.Sddl);
 
             var fileInfo = new FileInfo(metadata.QuarantinePath);
             var archiveSize = (ulong)fileInfo.Length;

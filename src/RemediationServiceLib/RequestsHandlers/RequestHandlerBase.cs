@@ -220,7 +220,7 @@ namespace RemediationServiceLib
                 // The user performing the operation on his file (quarantine/restore) might be do so by the current user rights (LocalSystem without his identity)
                 // In that case, we should retry the operation by impersonating the current logged-on user.
                 CallbackLogManager.Instance.ErrorFormat(_source, "Unable to find the file during quarantine operation - Retry to execute by impersonating the current logged-in user - Exception={0}", fileNotFoundException.ToString());
-                using (var currLogonanUser = new ImpersonatorHelper())
+                using (new ImpersonatorHelper())
                 {
                     operation();
                 }

@@ -113,9 +113,8 @@ namespace RemediationServiceLib
             var request = new QuarantineRequest();
             request.GetRequestById(quarantine.RequestId);
 
-            FileMetadata metadata;
             string archiveFullPath = PathProvider.QuarantineFullPath(quarantine.ArchivePath);
-            metadata = ZipOperations.GetMetadata(archiveFullPath, SettingsPolicyProvider.Instance.SettingsPolicies.Settings.Password);
+            FileMetadata metadata = ZipOperations.GetMetadata(archiveFullPath, SettingsPolicyProvider.Instance.SettingsPolicies.Settings.Password);
 
             // if the original file was a File Stream, we should take different approach
             // if we are not the original user
